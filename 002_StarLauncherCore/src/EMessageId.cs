@@ -1,0 +1,10 @@
+namespace Star.LauncherCore
+{
+    public enum EMessageId
+    {
+        None = 0,
+
+        //Launcher ←→ LauncherCore
+        Init = 1,
+    }
+}
