@@ -8,7 +8,6 @@ namespace Star.LauncherCore
     using System.Management;
     using System.Net.NetworkInformation;
     using System.Security.Principal;
-    using Helper;
     using System.Diagnostics;
 
     public static class AppUtils
@@ -232,7 +231,6 @@ namespace Star.LauncherCore
 
         public static string[] GetHardDiskDrives()
         {
-            ManagementClass mc = new ManagementClass("Win32_DiskDrive");
    
             List<string> strDisk = new List<string>();
             DriveInfo[] DriveList = DriveInfo.GetDrives();

@@ -1,6 +1,5 @@
 using System;
 using System.Net.NetworkInformation;
-using Helper;
 
 namespace Star.LauncherCore
 {

@@ -150,7 +150,7 @@ namespace Star.LauncherCore
                         }
                         else
                         {
-                            Helper.Logger.Info("更新:" + file.fileName);
+                            Logger.Info("更新:" + file.fileName);
                             needUpdateFiles.Add(file);
                             return new DownloadPackage
                             {
@@ -181,7 +181,7 @@ namespace Star.LauncherCore
                 }
                 else
                 {
-                    Helper.Logger.Info("更新失败 --- ");
+                    Logger.Info("更新失败 --- ");
                     return false;
                 }
             }
@@ -218,7 +218,7 @@ namespace Star.LauncherCore
                     File.Delete(oldlUpdater);
                 }
                 File.Move(updaterExeFile, oldlUpdater);
-                Helper.Logger.Info("Updater.exe 发生更新");
+                Logger.Info("Updater.exe 发生更新");
             }
             var appConfig = ApplicationConfig.config;
 

@@ -67,7 +67,7 @@ namespace Star.LauncherCore
                     string url = cdn + "/" + path;
                     if (randomArg)
                         url += "?" + Guid.NewGuid();
-                    Helper.Logger.Info("send url:"+url);
+                    Logger.Info("send url:"+url);
                     using (var client = new WebClientWithTimeout())
                     {
                         client.Timeout = 5000;
@@ -79,7 +79,7 @@ namespace Star.LauncherCore
                 }
                 catch (Exception e)
                 {
-                    Helper.Logger.Exception(e);
+                    Logger.Exception(e);
                     lastExp = e;
                 }
             }

@@ -15,7 +15,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
 {
     public class MiddlePlatformPostSystem
     {
-        public const string ADDRESS = "https://mp.gameplatform.example"; //服务器域名，这是外网的域名
+        public static string ADDRESS = "https://mp.gameplatform.example"; //服务器域名，这是外网的域名
         public const string CLIENT_KEY = "YOUR_CLIENT_KEY";
         public const string ROUTE = "/mg/notice/list";
         public const string SEND_TYPE = "POST";
@@ -158,7 +158,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
         }
         #endregion
 
-        public static async System.Threading.Tasks.Task<TResp> SendMiddlePlatformPost<TReq, TResp>(ReqPost post, string route = ROUTE, string address = ADDRESS) where TReq : ReqPost where TResp : RspPost
+        public static async System.Threading.Tasks.Task<TResp> SendMiddlePlatformPost<TReq, TResp>(ReqPost post, string route = ROUTE, string address = null) where TReq : ReqPost where TResp : RspPost
         {
             DateTime timeNow = System.DateTime.Now;
             long milliseconds = new DateTimeOffset(timeNow).ToUnixTimeMilliseconds();//毫秒
@@ -176,7 +176,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
             string content = JsonConvert.SerializeObject(post.content);
             Logger.Info(content);
             byte[] contentCompressed = Encoding.UTF8.GetBytes(content);
-            string url = address + route;
+            string url = (address ?? ADDRESS) + route;
             WebClient webClient = new WebClient();
             webClient.Headers.Add("Content-Type", "application/json");
             byte[] resp = await webClient.UploadDataTaskAsync(url, ("" + MiddlePlatformPostSystem.SEND_TYPE), contentCompressed);//不压缩
