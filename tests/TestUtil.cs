@@ -78,6 +78,17 @@ namespace Star.Tests
         }
 
         /// <summary>
+        /// 大于两个下载分块的文件
+        /// </summary>
+        public static byte[] WriteBigFile(string path)
+        {
+            var bytes = new byte[2 * LauncherConfig.minChunkSize + 12345];
+            new Random(7).NextBytes(bytes);
+            File.WriteAllBytes(path, bytes);
+            return bytes;
+        }
+
+        /// <summary>
         /// 像命令行一样用GameVersionPipeline把游戏发布到服务器替身的cdnName目录下，返回该CDN的地址
         /// </summary>
         public static string Publish(string gameFolder, string cdnName, string version, bool compress, string gameClass = "None")
