@@ -367,7 +367,7 @@ namespace Star.Launcher
             }
             catch (Exception exp)
             {
-                Star.StarDownloader.Logger.Exception(exp);
+                Star.LauncherCore.Logger.Exception(exp);
             }
             finally
             {
@@ -428,7 +428,7 @@ namespace Star.Launcher
             }
             catch (Exception e)
             {
-                Star.StarDownloader.Logger.Exception(e);
+                Star.LauncherCore.Logger.Exception(e);
                 MessageBox.Show("请下载VC ");
                 throw;
             }
@@ -535,7 +535,7 @@ namespace Star.Launcher
         private void InitJavaScript(IFrame frame)
         {
             var task = frame.EvaluateScriptAsync(m_messageBridge.GetInitScript());
-            task.ContinueWith(x => Star.StarDownloader.Logger.Info(x.Result.ToString()));
+            task.ContinueWith(x => Star.LauncherCore.Logger.Info(x.Result.ToString()));
         }
 
         private void OnBrowserMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
