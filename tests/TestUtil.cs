@@ -14,7 +14,7 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = -1)]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Star.Tests
 {
