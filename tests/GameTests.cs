@@ -34,6 +34,20 @@ namespace Star.Tests
             Assert.Equal(EGameState.Installed, game.state);
             Assert.Equal("1.0", game.localVersion);
             Assert.Contains(bridge.notifies, x => x is GameStateNotify n && n.state == EGameState.Downloading);
+            Assert.Contains(bridge.notifies, x => x is ProgressChangeNotify n && n.type == ProgressChangeNotify.EProgressType.DownloadGame);
+        }
+
+        [Fact]
+        public async Task SetupFailsWhenAFileCannotBeDownloaded()
+        {
+            string cdn = TestUtil.Publish(TestUtil.NewGameFolder(), "setupfail", "1.0", false);
+            File.Delete(Path.Combine(TestUtil.cdnRoot, "setupfail", "Game", "1.0", "Data", "a.txt"));
+            var game = TestUtil.RegisterGame(cdn, TestUtil.NewFolder());
+
+            var e = await Assert.ThrowsAsync<ErrorCodeException>(() => game.Setup());
+
+            Assert.Equal(EErrorCode.DowloandFail, e.errorCode);
+            Assert.False(game.isInstalled);
         }
 
         [Fact]
@@ -42,7 +56,7 @@ namespace Star.Tests
             string cdn = TestUtil.Publish(TestUtil.NewGameFolder(), "run", "1.0", false);
             string install = TestUtil.NewFolder();
             var game = TestUtil.RegisterGame(cdn, install);
-            await Assert.ThrowsAsync<ErrorCodeException>(() => game.Run("-x"));
+            Assert.Equal(EErrorCode.GameNotInstalled, (await Assert.ThrowsAsync<ErrorCodeException>(() => game.Run("-x"))).errorCode);
             await game.Setup();
             Process.Start("chmod", "+x " + Path.Combine(install, "Game.sh")).WaitForExit();
 

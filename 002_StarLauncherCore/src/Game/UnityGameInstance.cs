@@ -127,37 +127,46 @@ namespace Star.LauncherCore.Game
                 throw new ErrorCodeException(EErrorCode.GameIsRunning);
             }
             await LoadRemoteFileList();
+            EGameState previousState = state;
             SetState(EGameState.Downloading);
-
-            VersionFile zip = m_remoteConfig.compressFile;
-            string folder = Path.Combine(tempFolder, "setup");
-            if (zip != null)
+            try
             {
-                string zipPath = Path.Combine(folder, zip.fileName);
-                await Download(DownloadTaskKey.GAME_ZIP, EProgressType.DownloadGame, new[] { CreatePackage(zip, "Game/" + zip.fileName, zipPath) });
-                SetState(EGameState.Setuping);
-                ZipUtility.UnZipDirectory(zipPath, saveFolder);
-            }
-            else
-            {
-                await Download(DownloadTaskKey.GAME, EProgressType.DownloadGame, CreatePackages(m_remoteConfig.files, folder));
-                SetState(EGameState.Setuping);
-                CopyFiles(m_remoteConfig.files, folder);
-            }
-
-            if (!string.IsNullOrEmpty(m_remoteConfig.installScript))
-            {
-                string installFolder = Path.GetFullPath(saveFolder);
-                var startInfo = new ProcessStartInfo(Path.Combine(installFolder, m_remoteConfig.installScript)) { WorkingDirectory = installFolder, UseShellExecute = false };
-                using (var process = Process.Start(startInfo))
+                VersionFile zip = m_remoteConfig.compressFile;
+                string folder = Path.Combine(tempFolder, "setup");
+                if (zip != null)
                 {
-                    process.WaitForExit();
-                    if (process.ExitCode != 0)
+                    string zipPath = Path.Combine(folder, zip.fileName);
+                    await Download(DownloadTaskKey.GAME_ZIP, EProgressType.DownloadGame, new[] { CreatePackage(zip, "Game/" + zip.fileName, zipPath) });
+                    SetState(EGameState.Setuping);
+                    ZipUtility.UnZipDirectory(zipPath, saveFolder);
+                }
+                else
+                {
+                    await Download(DownloadTaskKey.GAME, EProgressType.DownloadGame, CreatePackages(m_remoteConfig.files, folder));
+                    SetState(EGameState.Setuping);
+                    CopyFiles(m_remoteConfig.files, folder);
+                }
+
+                if (!string.IsNullOrEmpty(m_remoteConfig.installScript))
+                {
+                    string installFolder = Path.GetFullPath(saveFolder);
+                    var startInfo = new ProcessStartInfo(Path.Combine(installFolder, m_remoteConfig.installScript)) { WorkingDirectory = installFolder, UseShellExecute = false };
+                    using (var process = Process.Start(startInfo))
                     {
-                        Logger.Error($"安装脚本失败:{process.ExitCode}");
-                        throw new ErrorCodeException(EErrorCode.SetupGameFail);
+                        process.WaitForExit();
+                        if (process.ExitCode != 0)
+                        {
+                            Logger.Error($"安装脚本失败:{process.ExitCode}");
+                            throw new ErrorCodeException(EErrorCode.SetupGameFail);
+                        }
                     }
                 }
+            }
+            catch
+            {
+                //下载或安装失败，恢复之前的状态
+                SetState(previousState);
+                throw;
             }
             Installed();
         }
