@@ -40,7 +40,7 @@ namespace Star.LauncherCore.API.Ack.Game
             long current = 0;
             PublishTool.FileUtils.MoveDirectory(game.saveFolder, destFolder, (file) =>
             {
-                ProgressChangeNotify.Notify(ProgressChangeNotify.EProgressType.MoveGame, ++current, total, 0);
+                ProgressChangeNotify.Notify(ProgressChangeNotify.EProgressType.MoveGame, System.Threading.Interlocked.Increment(ref current), total, 0);
             });
 
             await Task.Yield();
