@@ -14,7 +14,6 @@ namespace Star.LauncherCore
             RepairCheckGame,
             RepairDownloadGame,
             DownloadGame,
-            SetupGame,
             UpgradeGame,
         }
 
