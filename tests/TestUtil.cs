@@ -6,7 +6,6 @@ using Star.LauncherCore.Setting;
 using Star.Stubs;
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
