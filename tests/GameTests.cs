@@ -99,7 +99,8 @@ namespace Star.Tests
         {
             string cdn = TestUtil.Publish(TestUtil.NewGameFolder(), "repaire", "1.0", false);
             string install = TestUtil.NewFolder();
-            await TestUtil.RegisterGame(cdn, install).Setup();
+            var game = TestUtil.RegisterGame(cdn, install);
+            await game.Setup();
             var bridge = new RecordingBridge();
             File.Delete(Path.Combine(install, "Data", "a.txt"));
             File.WriteAllText(Path.Combine(install, "Data", "Sub", "b.txt"), "data c");
@@ -111,6 +112,13 @@ namespace Star.Tests
             Assert.Equal("data b", File.ReadAllText(Path.Combine(install, "Data", "Sub", "b.txt")));
             resp = await bridge.Send("RepaireGameReq");
             Assert.Equal(ERepaireResult.NotRequireRepair, (ERepaireResult)(int)resp["data"]["result"]);
+
+            //下载失败时恢复修复前的状态
+            File.Delete(Path.Combine(install, "Data", "a.txt"));
+            File.Delete(Path.Combine(TestUtil.cdnRoot, "repaire", "Game", "1.0", "Data", "a.txt"));
+            resp = await bridge.Send("RepaireGameReq");
+            Assert.Equal(EErrorCode.DowloandFail, RecordingBridge.Code(resp));
+            Assert.Equal(EGameState.Installed, game.state);
         }
 
         [Fact]
@@ -139,6 +147,12 @@ namespace Star.Tests
             var resp = await bridge.Send("RepaireGameReq");
             Assert.Equal(ERepaireResult.Completed, (ERepaireResult)(int)resp["data"]["result"]);
             Assert.Equal("ui bundle", File.ReadAllText(resource));
+
+            //不校验文件时按保存的资源列表对比，没有变化的资源不再下载
+            var old = new DateTime(2020, 1, 1);
+            File.SetLastWriteTimeUtc(resource, old);
+            await game.FullUpdate();
+            Assert.Equal(old, File.GetLastWriteTimeUtc(resource));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace Star.LauncherCore.Game
             return APIService.Notify(new GameStateNotify { id = id, state = state, localVersion = localVersion });
         }
 
-        void SetState(EGameState state)
+        protected void SetState(EGameState state)
         {
             m_setting.gameState = state;
             SaveSetting();
@@ -201,9 +201,11 @@ namespace Star.LauncherCore.Game
             catch (Exception e)
             {
                 Logger.Exception(e);
+                process.Dispose();
                 SetState(EGameState.Installed);
                 throw new ErrorCodeException(EErrorCode.RunGameFail);
             }
+            m_process?.Dispose();
             m_process = process;
             await Task.Yield();
         }
@@ -273,10 +275,20 @@ namespace Star.LauncherCore.Game
                 return ERepaireResult.NotRequireRepair;
             }
 
+            EGameState previousState = state;
             SetState(EGameState.Repairing);
-            string folder = Path.Combine(tempFolder, "repaire");
-            await Download(DownloadTaskKey.GAME_REPAIRE, EProgressType.RepairDownloadGame, CreatePackages(files, folder));
-            CopyFiles(files, folder);
+            try
+            {
+                string folder = Path.Combine(tempFolder, "repaire");
+                await Download(DownloadTaskKey.GAME_REPAIRE, EProgressType.RepairDownloadGame, CreatePackages(files, folder));
+                CopyFiles(files, folder);
+            }
+            catch
+            {
+                //下载或复制失败，恢复之前的状态
+                SetState(previousState);
+                throw;
+            }
             Installed();
             return ERepaireResult.Completed;
         }

@@ -177,9 +177,12 @@ namespace Star.LauncherCore.Game.XianJIanGame
             Logger.Info(content);
             byte[] contentCompressed = Encoding.UTF8.GetBytes(content);
             string url = (address ?? ADDRESS) + route;
-            WebClient webClient = new WebClient();
-            webClient.Headers.Add("Content-Type", "application/json");
-            byte[] resp = await webClient.UploadDataTaskAsync(url, ("" + MiddlePlatformPostSystem.SEND_TYPE), contentCompressed);//不压缩
+            byte[] resp;
+            using (WebClient webClient = new WebClient())
+            {
+                webClient.Headers.Add("Content-Type", "application/json");
+                resp = await webClient.UploadDataTaskAsync(url, ("" + MiddlePlatformPostSystem.SEND_TYPE), contentCompressed);//不压缩
+            }
             string respStr = Encoding.UTF8.GetString(resp);
             Logger.Info(respStr);
             Logger.Info(url);

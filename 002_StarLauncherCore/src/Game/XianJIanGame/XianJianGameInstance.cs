@@ -81,6 +81,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
                 throw new ErrorCodeException(EErrorCode.GameNotInstalled);
             }
 
+            EGameState previousState = state;
             try
             {
                 Stopwatch sw = new Stopwatch();
@@ -184,7 +185,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
                             if (m_localResouceFileList != null)
                             {
                                 var localFileConfig = m_localResouceFileList.files.FirstOrDefault(x => x.name == gameFile.name);
-                                if (localFileConfig == null || localFileConfig.hash != gameFile.hash)
+                                if (localFileConfig == null || !string.Equals(localFileConfig.hash, gameFile.hash, StringComparison.OrdinalIgnoreCase))
                                 {
                                     needDownload = true;
                                 }
@@ -245,9 +246,14 @@ namespace Star.LauncherCore.Game.XianJIanGame
                     DownloadManager.instance.downloadProgressChanged += DownloandProgressChange;
 
                     m_totalSize = downloadTask.packages.Sum(x => x.totalFileSize) * 1.01f;
-                    await DownloadManager.instance.StartTask(downloadTask);
-
-                    DownloadManager.instance.downloadProgressChanged -= DownloandProgressChange;
+                    try
+                    {
+                        await DownloadManager.instance.StartTask(downloadTask);
+                    }
+                    finally
+                    {
+                        DownloadManager.instance.downloadProgressChanged -= DownloandProgressChange;
+                    }
                     sw.Stop();
 
                     Logger.Info($"下载花费:{sw.Elapsed.TotalSeconds}s");
@@ -325,12 +331,15 @@ namespace Star.LauncherCore.Game.XianJIanGame
             catch (WebException webExp)
             {
                 Logger.Exception(webExp);
+                //修复失败，恢复之前的状态
+                SetState(previousState);
                 throw new ErrorCodeException(EErrorCode.DownloadWebError);
             }
             catch(Exception ex)
             {
                 Logger.Exception(ex);
-                throw new ErrorCodeException(EErrorCode.UndefinedError);
+                SetState(previousState);
+                throw ex as ErrorCodeException ?? new ErrorCodeException(EErrorCode.UndefinedError);
             }
         }
 
