@@ -391,8 +391,8 @@ namespace Star.LauncherCore
                     if (value != null)
                     {
                         uekey.DeleteValue(keyName);
-                        uekey.Close();
                     }
+                    uekey.Close();
                 }
             }
             catch (Exception e)

@@ -73,7 +73,7 @@ namespace Star.LauncherCore
                         client.Timeout = 5000;
                         client.Encoding = Encoding.UTF8;
                         client.Proxy = null;
-                        var str = client.DownloadString(url);
+                        var str = await client.DownloadStringTaskAsync(new Uri(url));
                         return JsonConvert.DeserializeObject<T>(str);
                     }
                 }

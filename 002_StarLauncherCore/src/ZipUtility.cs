@@ -191,10 +191,6 @@ namespace Star.LauncherCore
                 {
                     string fileName = Path.GetFileName(theEntry.Name);
                     if (string.IsNullOrEmpty(fileName)) continue;
-                    if (theEntry.CompressedSize == 0) 
-                    {
-                        break;
-                    }
                     //以下路径为全路径
                     using (FileStream streamWriter = File.Create(unZipFilePatah + fileName))
                     {
@@ -244,11 +240,6 @@ namespace Star.LauncherCore
 
                         if (!string.IsNullOrEmpty(fileName))
                         {
-                            if (ze.CompressedSize == 0)
-                            {
-                                break;
-                            }
-
                             string entryPath = GetEntryPath(unZipDirecotyPath, ze.Name);
 
                             if (ze.IsDirectory)
