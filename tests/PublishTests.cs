@@ -1,9 +1,11 @@
+using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;
 using Star.LauncherCore;
 using Star.LauncherCore.PublishTool;
 using Star.StarDownloader;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -20,12 +22,13 @@ namespace Star.Tests
             string source = TestUtil.NewGameFolder();
             TestUtil.WriteBigFile(Path.Combine(source, "big.bin"));
             TestUtil.WriteFile(Path.Combine(source, "Data", "a.txt.meta"), "unity meta");
+            TestUtil.WriteFile(Path.Combine(source, "Data", "empty.txt"), "");
             string publish = Path.Combine(TestUtil.cdnRoot, "publish");
 
             TestUtil.Publish(source, "publish", "1.2", true);
 
             var list = JsonConvert.DeserializeObject<GameVersionConfig>(File.ReadAllText(Path.Combine(publish, "Game", "filelst_1.2.json")));
-            Assert.Equal(new[] { "Data/Sub/b.txt", "Data/a.txt", "Game.sh", "big.bin" }, list.files.Select(x => x.fileName).OrderBy(x => x, System.StringComparer.Ordinal));
+            Assert.Equal(new[] { "Data/Sub/b.txt", "Data/a.txt", "Data/empty.txt", "Game.sh", "big.bin" }, list.files.Select(x => x.fileName).OrderBy(x => x, System.StringComparer.Ordinal));
             foreach (var file in list.files)
             {
                 string published = Path.Combine(publish, "Game", "1.2", file.fileName);
@@ -60,6 +63,37 @@ namespace Star.Tests
 
             Assert.Equal("app", File.ReadAllText(Path.Combine(publish, "H5", "js", "app.js")));
             Assert.Equal(new[] { "index.html" }, Directory.GetFiles(Path.Combine(publish, "H5")).Select(Path.GetFileName));
+
+            //不是smb的远程地址不会上传，本地的发布文件要保留
+            await new H5Pipeline(PublishConfig.LoadFromArgs(new[] { "-projectFolder", project, "-publishFolder", publish, "-enableRemote", "True", "-remoteHost", "ftp://127.0.0.1/h5" })).Start();
+            Assert.Equal("app", File.ReadAllText(Path.Combine(publish, "H5", "js", "app.js")));
+        }
+
+        [Fact]
+        public void UnZipExtractsEntriesAfterAnEmptyFile()
+        {
+            //别的压缩工具把空文件存为不压缩的0字节条目
+            string zip = Path.Combine(TestUtil.NewFolder(), "game.zip");
+            using (var s = new ZipOutputStream(File.Create(zip)))
+            {
+                s.PutNextEntry(new ZipEntry("empty.txt") { CompressionMethod = CompressionMethod.Stored, Size = 0 });
+                s.PutNextEntry(new ZipEntry("Data/a.txt"));
+                s.Write(Encoding.UTF8.GetBytes("data a"), 0, 6);
+            }
+
+            string unzip = TestUtil.NewFolder();
+            ZipUtility.UnZipDirectory(zip, unzip);
+            Assert.Equal("", File.ReadAllText(Path.Combine(unzip, "empty.txt")));
+            Assert.Equal("data a", File.ReadAllText(Path.Combine(unzip, "Data", "a.txt")));
+            string flat = TestUtil.NewFolder() + "/";
+            ZipUtility.UnZipFile(zip, flat);
+            Assert.Equal("data a", File.ReadAllText(flat + "a.txt"));
+        }
+
+        [Fact]
+        public void RunProgrameWaitsForExitCodeWhenProgramWritesToStderr()
+        {
+            Assert.Equal(3, BasePipeline.RunPrograme("sh", "-c \"echo warning >&2; sleep 1; exit 3\""));
         }
 
         [Fact]

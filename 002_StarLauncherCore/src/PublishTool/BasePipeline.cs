@@ -78,7 +78,7 @@ namespace Star.LauncherCore.PublishTool
         {
             CheckConfig();
             await OnStart();
-            if (m_config.enableRemote && m_config.deleteFileAfterUpload)
+            if (m_config.enableRemote && m_config.deleteFileAfterUpload && m_config.remoteHost?.StartsWith("smb://") == true)
             {
                 Logger.Info("清除本地文件:" + m_config.publishFolder);
                 FileUtils.DeleteDirectory(m_config.publishFolder, true);
@@ -115,19 +115,13 @@ namespace Star.LauncherCore.PublishTool
         {
             using (var stream = File.OpenRead(filePath))
             {
-                if (stream.Length > 0)
-                {
-                    var versionFile = new VersionFile();
-                    versionFile.md5 = HashUtils.ComputeMD5(stream);
-                    versionFile.fileName = fileName;
-                    versionFile.fileSize = stream.Length;
-                    versionFile.chunks = GetFileChunks(stream).ToArray();
-                    return versionFile;
-                }
+                var versionFile = new VersionFile();
+                versionFile.md5 = HashUtils.ComputeMD5(stream);
+                versionFile.fileName = fileName;
+                versionFile.fileSize = stream.Length;
+                versionFile.chunks = GetFileChunks(stream).ToArray();
+                return versionFile;
             }
-
-            Logger.Error("文件丢失：" + filePath);
-            return null;
         }
 
         protected List<VersionFile> GenFileList()
@@ -269,12 +263,13 @@ namespace Star.LauncherCore.PublishTool
             process.ErrorDataReceived += (object sender, DataReceivedEventArgs e) =>
             {                
                 Logger.Error(e.Data);
-                process.Kill();
             };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             process.WaitForExit();
-            return process.ExitCode;
+            int code = process.ExitCode;
+            process.Dispose();
+            return code;
         }
 
         /// <summary>
@@ -306,7 +301,6 @@ namespace Star.LauncherCore.PublishTool
             process.ErrorDataReceived += (object sender, DataReceivedEventArgs e) =>
             {                
                 Logger.Error(e.Data);
-                process.Kill();
             };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -324,6 +318,7 @@ namespace Star.LauncherCore.PublishTool
             }
             process.WaitForExit();
             int code = process.ExitCode;
+            process.Dispose();
             return code;
         }
 

@@ -138,14 +138,8 @@ namespace Star.LauncherCore.PublishTool
             string[] files = Directory.GetFiles(path);
             foreach (string file in files)
             {                
-                try
-                {
-                    SetFileWritable(file);
-                    File.Delete(file);
-                }                
-                catch (IOException)
-                {
-                }
+                SetFileWritable(file);
+                File.Delete(file);
             }
 
             // 删除当前目录

@@ -49,21 +49,14 @@ namespace Star.LauncherCore.PublishTool
                 throw new InvalidOperationException("version 不能为空");
             }
 
-            try
+            if (Directory.Exists(this.publishFolder))
             {
-                if (Directory.Exists(this.publishFolder))
-                {
-                    FileUtils.DeleteDirectory(this.publishFolder, true);
-                }
-
-                if (!Directory.Exists(this.publishFolder))
-                {
-                    Directory.CreateDirectory(this.publishFolder);
-                }
+                FileUtils.DeleteDirectory(this.publishFolder, true);
             }
-            catch
-            {
 
+            if (!Directory.Exists(this.publishFolder))
+            {
+                Directory.CreateDirectory(this.publishFolder);
             }
 
 
@@ -143,7 +136,7 @@ namespace Star.LauncherCore.PublishTool
             string programPath = Path.GetFullPath(this.publishFolder);
             string manufacturer = m_config.manufacturer;
             string outPath = Path.GetFullPath(Path.Combine(m_config.publishFolder, "Setup"));
-            string argsStr = "\"" + exePath + "\" -appName " + appName + " -gameName " + gameName + " -userAgreement " + m_config.userAgreement + " -privacyAgreement " + m_config.privacyAgreement + " -guid " + m_config.guid + " -exeName " + exeName + " -version " + m_config.launcherVersion + " -programPath " + programPath + " -manufacturer " + manufacturer + " -version " + m_config.launcherVersion + " -reportUrl " + m_config.reportUrl + " -buildType " + m_config.buildType + " -output " + outPath;
+            string argsStr = "\"" + exePath + "\" -appName \"" + appName + "\" -gameName \"" + gameName + "\" -userAgreement \"" + m_config.userAgreement + "\" -privacyAgreement \"" + m_config.privacyAgreement + "\" -guid \"" + m_config.guid + "\" -exeName \"" + exeName + "\" -version \"" + m_config.launcherVersion + "\" -programPath \"" + programPath + "\" -manufacturer \"" + manufacturer + "\" -version \"" + m_config.launcherVersion + "\" -reportUrl \"" + m_config.reportUrl + "\" -buildType \"" + m_config.buildType + "\" -output \"" + outPath + "\"";
             Logger.Info(argsStr);
             int code = RunPrograme(exePath, argsStr);
             FileUtils.DeleteFile(icon);
@@ -157,7 +150,7 @@ namespace Star.LauncherCore.PublishTool
         {
             var projectPath = Path.Combine(m_config.projectFolder, "Build/BuildSetup.csproj");
             var outFolder = Path.GetFullPath(Path.Combine(m_config.projectFolder, @"Build\Setup"));
-            var cmd = "msbuild \"" + projectPath + "\" -t:ReBuild -p:OutputPath=" + outFolder + " -flp:Encoding=UTF-8;verbosity=minimal;Summary -verbosity:quiet";
+            var cmd = "msbuild \"" + projectPath + "\" -t:ReBuild -p:OutputPath=\"" + outFolder + "\" -flp:Encoding=UTF-8;verbosity=minimal;Summary -verbosity:quiet";
             int code = RunCommands(new string[] { cmd });
             Logger.Info($"msbuild:{code}");
             if (code != 0)
@@ -184,7 +177,7 @@ namespace Star.LauncherCore.PublishTool
             }
             else
             {
-                Console.WriteLine("签名失败：" + output);
+                throw new Exception("签名失败：" + output);
             }
         }
 
@@ -224,7 +217,7 @@ namespace Star.LauncherCore.PublishTool
 
 
 
-            var cmd = "msbuild \"" + projectPath + "\" -t:ReBuild -p:OutputPath=" + outFolder + ";DefineConstants=" + publishType + " -flp:Encoding=UTF-8;verbosity=minimal;Summary -verbosity:quiet";
+            var cmd = "msbuild \"" + projectPath + "\" -t:ReBuild -p:OutputPath=\"" + outFolder + "\";DefineConstants=" + publishType + " -flp:Encoding=UTF-8;verbosity=minimal;Summary -verbosity:quiet";
             int code = RunCommands(new string[] { cmd });
             Logger.Info($"msbuild:{code}");
             if (code != 0)

@@ -198,6 +198,10 @@ namespace Star.LauncherCore.PublishTool
             int index = Array.IndexOf(args, "-config");
             if (index != -1)
             {
+                if (index + 1 >= args.Length)
+                {
+                    throw new ArgumentException("-config 后缺少配置文件路径");
+                }
                 ret = JsonConvert.DeserializeObject<PublishConfig>(File.ReadAllText(args[index + 1]));
             }
             else 
@@ -243,11 +247,7 @@ namespace Star.LauncherCore.PublishTool
             path = path ?? configPath;
             if (File.Exists(path))
             {
-                try
-                {
-                    return JsonConvert.DeserializeObject<PublishConfig>(File.ReadAllText(path, Encoding.UTF8));
-                }
-                catch { }
+                return JsonConvert.DeserializeObject<PublishConfig>(File.ReadAllText(path, Encoding.UTF8));
             }
 
             return null;
