@@ -178,10 +178,10 @@ namespace Star.Launcher
                             this.offset = 0;
 
                             // Write the data out. How much can we write without overflowing?
-                            outputSlotsRemaining = Math.Min(injection.Length, dataOut.Length - dataOutWritten);
+                            var injectText = System.Text.Encoding.UTF8.GetBytes(injection);
+                            outputSlotsRemaining = Math.Min(injectText.Length, dataOut.Length - dataOutWritten);
                             if (outputSlotsRemaining > 0)
                             {
-                                var injectText = System.Text.Encoding.UTF8.GetBytes(injection);
                                 dataOut.Write(injectText, 0, (int)outputSlotsRemaining);
                                 dataOutWritten += outputSlotsRemaining;
                             }
@@ -190,10 +190,9 @@ namespace Star.Launcher
                             // write the rest out to the overflow buffer and 
                             // new data after that. Also ok to overflow. We keep this
                             // pattern until we either get some free spots in the dataOut
-                            if (outputSlotsRemaining < injection.Length)
+                            if (outputSlotsRemaining < injectText.Length)
                             {
-                                var remaining = injection.Substring((int)outputSlotsRemaining, (int)(injection.Length - outputSlotsRemaining));
-                                overflow.AddRange(System.Text.Encoding.UTF8.GetBytes(remaining));
+                                overflow.AddRange(injectText.Skip((int)outputSlotsRemaining));
                             }
 
                         }
@@ -210,7 +209,7 @@ namespace Star.Launcher
                 // we don't want the runtime to keep sending us more data if we are overflowing
                 //   If you don't do this, the BrowserProcess memory will grow continuously until
                 //   we stop getting data.
-                if (overflow.Count > 0 || this.offset > 0)
+                if (overflow.Count > 0 || (this.offset > 0 && dataIn != null))
                 {
                     return FilterStatus.NeedMoreData;
                 }
