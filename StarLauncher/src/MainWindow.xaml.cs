@@ -285,11 +285,11 @@ namespace Star.Launcher
             //窗口自适应 宽高
             if (UserSetting.defaultSetting.appWidth == 0)
             {
-                UserSetting.defaultSetting.appWidth = (float)ApplicationConfig.config.width;
+                UserSetting.defaultSetting.appWidth = ApplicationConfig.config.width;
             }
             if (UserSetting.defaultSetting.appHeight == 0)
             {
-                UserSetting.defaultSetting.appHeight = (float)ApplicationConfig.config.height;
+                UserSetting.defaultSetting.appHeight = ApplicationConfig.config.height;
             }
             Width = UserSetting.defaultSetting.appWidth;
             Height = UserSetting.defaultSetting.appHeight;
@@ -316,7 +316,7 @@ namespace Star.Launcher
             browser.BrowserSettings = new BrowserSettings(false)
             {
                 DefaultEncoding = "utf-8",
-                BackgroundColor = (uint)0
+                BackgroundColor = 0
             };
         }
 
@@ -508,7 +508,7 @@ namespace Star.Launcher
                 }
                 else
                 {
-                    var task = Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         await Task.Delay(100);
                         UpgradeManager.instance.InitAfter();

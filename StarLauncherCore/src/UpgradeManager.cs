@@ -76,8 +76,7 @@ namespace Star.LauncherCore
         }
         public async Task<LauncherConfig> LoadConfig()
         {
-            var config = await WebUtil.LoadWebJsonConfigAsync<LauncherConfig>(ApplicationConfig.config.cdn, "version.json").ConfigureAwait(false);
-            return config;
+            return await WebUtil.LoadWebJsonConfigAsync<LauncherConfig>(ApplicationConfig.config.cdn, "version.json").ConfigureAwait(false);
         }
         public async Task Reboot()
         {
@@ -128,7 +127,7 @@ namespace Star.LauncherCore
             if (config.launcherVersion != UserSetting.defaultSetting.launcherVersion)
             {
                 var filelist = await WebUtil.LoadWebJsonConfigAsync<GameVersionConfig>(config.cdn, "Launcher/filelst_" + config.launcherVersion + ".json");
-                DownloadTask downloadTask = new DownloadTask("Launcher");
+                DownloadTask downloadTask = new DownloadTask(DownloadTaskKey.LAUNCHER);
                 downloadTask.cdn = config.cdn;
                 List<VersionFile> needUpdateFiles = new List<VersionFile>();
                 await Task.Run(() =>
@@ -212,7 +211,7 @@ namespace Star.LauncherCore
             var updaterExeFile = Path.Combine(updateFolder, "Updater.exe");
             if (File.Exists(updaterExeFile))
             {
-                var oldlUpdater = Path.GetFullPath("Updater.exe");
+                var oldlUpdater = updaterExe;
                 if (File.Exists(oldlUpdater))
                 {
                     File.Delete(oldlUpdater);

@@ -160,7 +160,7 @@ namespace Star.LauncherCore.PublishTool
                     versions.Add(vf);
                 }
                 
-                Progress((float)(file_i) / files.Length, file);
+                Progress((float)file_i / files.Length, file);
             }
            
             return versions;

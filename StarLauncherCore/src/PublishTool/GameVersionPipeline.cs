@@ -98,6 +98,6 @@ namespace Star.LauncherCore.PublishTool
 
         protected string zipName { get => $"{m_version}.zip"; }
 
-        protected string zipPath { get => Path.Combine(versionFolder, $"{zipName}"); }
+        protected string zipPath { get => Path.Combine(versionFolder, zipName); }
     }
 }

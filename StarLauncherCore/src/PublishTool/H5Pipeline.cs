@@ -31,7 +31,7 @@ namespace Star.LauncherCore.PublishTool
         }
         protected override async Task OnStart()
         {
-            var dir = Path.Combine(m_config.publishFolder, "H5");
+            var dir = Path.Combine(m_config.publishFolder, folderName);
 
             if (Directory.Exists(dir))
             {
@@ -65,7 +65,7 @@ namespace Star.LauncherCore.PublishTool
                 FileUtils.CopyFile(file, destFile);
             }
 
-            UploadToRemote(dir, folderName ?? "");
+            UploadToRemote(dir, folderName);
 
             await Task.Yield();
 

@@ -118,8 +118,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
             isSend = true;
             reqServerListDatas.data.clientId = channelId;
 
-            var resp =  await SendMiddlePlatformPost<ReqPatchDatas, RspPatchDatas>(reqServerListDatas, "/mg/patch/query", ADDRESS);
-            return resp;
+            return await SendMiddlePlatformPost<ReqPatchDatas, RspPatchDatas>(reqServerListDatas, "/mg/patch/query", ADDRESS);
         }
 
         public class ReqPatchData
@@ -181,7 +180,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
             using (WebClient webClient = new WebClient())
             {
                 webClient.Headers.Add("Content-Type", "application/json");
-                resp = await webClient.UploadDataTaskAsync(url, ("" + MiddlePlatformPostSystem.SEND_TYPE), contentCompressed);//不压缩
+                resp = await webClient.UploadDataTaskAsync(url, SEND_TYPE, contentCompressed);//不压缩
             }
             string respStr = Encoding.UTF8.GetString(resp);
             Logger.Info(respStr);
