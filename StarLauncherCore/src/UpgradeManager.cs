@@ -191,14 +191,14 @@ namespace Star.LauncherCore
             long total = e.totalBytesToReceive + 1;
             if (Environment.TickCount - m_lastNotifProgressTime > 1000 || e.progressPercentage >= 1)
             {
-                var run = new ProgressChangeNotify
+                var notify = new ProgressChangeNotify
                 {
                     current = e.receivedBytesSize,
                     total = total,
                     speed = e.averageBytesPerSecondSpeed,
                     type = ProgressChangeNotify.EProgressType.DowloadLauncher
                 };
-                run.Exec();
+                notify.Exec();
                 m_lastNotifProgressTime = Environment.TickCount;
             }
         }
@@ -211,12 +211,12 @@ namespace Star.LauncherCore
             var updaterExeFile = Path.Combine(updateFolder, "Updater.exe");
             if (File.Exists(updaterExeFile))
             {
-                var oldlUpdater = updaterExe;
-                if (File.Exists(oldlUpdater))
+                var oldUpdater = updaterExe;
+                if (File.Exists(oldUpdater))
                 {
-                    File.Delete(oldlUpdater);
+                    File.Delete(oldUpdater);
                 }
-                File.Move(updaterExeFile, oldlUpdater);
+                File.Move(updaterExeFile, oldUpdater);
                 Logger.Info("Updater.exe 发生更新");
             }
             var appConfig = ApplicationConfig.config;

@@ -159,12 +159,12 @@ namespace Star.LauncherCore.PublishTool
             }
         }
 
-        public static void SignFile(string certFilePath, string timestampServer, string fingerPrint)
+        public static void SignFile(string filePath, string timestampServer, string fingerPrint)
         {
-            string threadTool = @"C:\Program Files (x86)\Windows Kits\10\bin\10.0.19041.0\x64\signtool.exe";
-            string argStr = $@" sign /tr {timestampServer} /td sha256 /fd sha256 /sha1 {fingerPrint} ""{certFilePath}""";
+            string signTool = @"C:\Program Files (x86)\Windows Kits\10\bin\10.0.19041.0\x64\signtool.exe";
+            string argStr = $@" sign /tr {timestampServer} /td sha256 /fd sha256 /sha1 {fingerPrint} ""{filePath}""";
             Process process = new Process();
-            process.StartInfo.FileName = threadTool;
+            process.StartInfo.FileName = signTool;
             process.StartInfo.Arguments = argStr;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;

@@ -12,7 +12,7 @@ namespace Star.LauncherCore.PublishTool
     /// </summary>
     public class PublishConfig
     {
-        public const string VERISON = "1.0.0";
+        public const string VERSION = "1.0.0";
 
         /// <summary>
         /// 发布工程名
@@ -223,15 +223,15 @@ namespace Star.LauncherCore.PublishTool
                         if (field != null)
                         {
                             string value = args[i + 1].Trim();
-                            if(field is FieldInfo pi) 
+                            if(field is FieldInfo fieldInfo) 
                             {
-                                object val = Convert.ChangeType(value, pi.FieldType);
-                                pi.SetValue(ret, val);
+                                object val = Convert.ChangeType(value, fieldInfo.FieldType);
+                                fieldInfo.SetValue(ret, val);
                             }
-                            else if(field is PropertyInfo pis) 
+                            else if(field is PropertyInfo propertyInfo) 
                             {
-                                object val = Convert.ChangeType(value, pis.PropertyType);
-                                pis.SetValue(ret, val);
+                                object val = Convert.ChangeType(value, propertyInfo.PropertyType);
+                                propertyInfo.SetValue(ret, val);
                             }
                             ++i;
                         }

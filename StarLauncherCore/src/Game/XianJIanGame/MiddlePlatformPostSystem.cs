@@ -85,7 +85,7 @@ namespace Star.LauncherCore.Game.XianJIanGame
         private static bool isSend = false;
         public static string channelSortId = "E1_1_1";
         public static string Zone_ID = "15615";
-        public static ReqPatchDatas reqServerListDatas = new ReqPatchDatas();
+        public static ReqPatchDatas reqPatchDatas = new ReqPatchDatas();
 
         
         //获取游戏内部版本号
@@ -116,9 +116,9 @@ namespace Star.LauncherCore.Game.XianJIanGame
             if (channelId == null) channelId = "10000";
 
             isSend = true;
-            reqServerListDatas.data.clientId = channelId;
+            reqPatchDatas.data.clientId = channelId;
 
-            return await SendMiddlePlatformPost<ReqPatchDatas, RspPatchDatas>(reqServerListDatas, "/mg/patch/query", ADDRESS);
+            return await SendMiddlePlatformPost<ReqPatchDatas, RspPatchDatas>(reqPatchDatas, "/mg/patch/query", ADDRESS);
         }
 
         public class ReqPatchData
@@ -174,13 +174,13 @@ namespace Star.LauncherCore.Game.XianJIanGame
 
             string content = JsonConvert.SerializeObject(post.content);
             Logger.Info(content);
-            byte[] contentCompressed = Encoding.UTF8.GetBytes(content);
+            byte[] contentBytes = Encoding.UTF8.GetBytes(content);
             string url = (address ?? ADDRESS) + route;
             byte[] resp;
             using (WebClient webClient = new WebClient())
             {
                 webClient.Headers.Add("Content-Type", "application/json");
-                resp = await webClient.UploadDataTaskAsync(url, SEND_TYPE, contentCompressed);//不压缩
+                resp = await webClient.UploadDataTaskAsync(url, SEND_TYPE, contentBytes);//不压缩
             }
             string respStr = Encoding.UTF8.GetString(resp);
             Logger.Info(respStr);

@@ -55,14 +55,14 @@ namespace Star.LauncherCore.Game.XianJIanGame
                 Logger.Warning(ex.Message);
             }
 
-            var getGameVersionReq = await MiddlePlatformPostSystem.SendMiddlePlatformPatchPost(m_config.channel);
-            if (getGameVersionReq.code != 200)
+            var patchResp = await MiddlePlatformPostSystem.SendMiddlePlatformPatchPost(m_config.channel);
+            if (patchResp.code != 200)
             {
-                Logger.Error($"中台获取数据错误,code:{getGameVersionReq.code}");
+                Logger.Error($"中台获取数据错误,code:{patchResp.code}");
                 throw new ErrorCodeException(EErrorCode.RepairGameConfigDataError);
             }
-            string cdnListStr = getGameVersionReq.data.content["cdn_url"].ToString();
-            m_resourceVersion = getGameVersionReq.data.versionId;
+            string cdnListStr = patchResp.data.content["cdn_url"].ToString();
+            m_resourceVersion = patchResp.data.versionId;
 
             m_resouceCDNList = cdnListStr.Split('|');
             cdnListStr = string.Join(";", m_resouceCDNList);
@@ -363,8 +363,8 @@ namespace Star.LauncherCore.Game.XianJIanGame
 
         private async void LoadMiddlePlatformPostSystem()
         {
-            var dataRems = await MiddlePlatformPostSystem.SendMiddlePlatformPatchPost(m_config.channel);
-            Logger.Info(dataRems.data.content.ToString());
+            var patchResp = await MiddlePlatformPostSystem.SendMiddlePlatformPatchPost(m_config.channel);
+            Logger.Info(patchResp.data.content.ToString());
         }
 
         /// <summary>
